@@ -1,0 +1,28 @@
+using System;
+using AzureDevOpsCockpit.Configuration;
+
+namespace AzureDevOpsCockpit.Platform;
+
+/// <summary>
+/// Picks the right OS-specific secret storage — and sign-in — at runtime. Windows gets
+/// DPAPI-backed protection; every other OS an AES-256-GCM vault keyed to the OS account.
+/// Everything downstream of an <see cref="ISecretVault"/> / <see cref="IAzureDevOpsAuth"/>
+/// is identical on all platforms.
+/// </summary>
+public static class PlatformServices
+{
+    /// <summary>
+    /// OS-native protection for stored secrets: Windows → DPAPI; anything else (macOS,
+    /// Linux) → AES-256-GCM, encrypted with a key bound to this OS account.
+    /// </summary>
+    public static ISecretVault CreateSecretVault(ISecretStore store) =>
+        OperatingSystem.IsWindows()
+            ? new Windows.DpapiSecretVault(store)
+            : new PlaintextSecretVault(store);
+
+    /// <summary>
+    /// The single, Entra ID + MSAL-based sign-in for every OS. No PAT path remains.
+    /// </summary>
+    public static IAzureDevOpsAuth CreateAzureDevOpsAuth(AppConfig config, ISecretVault vault) =>
+        new EntraAzureDevOpsAuth(config, vault);
+}
