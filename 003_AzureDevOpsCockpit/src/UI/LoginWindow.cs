@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using AzureDevOpsCockpit.Core.Domain;
 using AzureDevOpsCockpit.UI.Theme;
 using Avalonia;
 using Avalonia.Controls;

@@ -1,0 +1,5 @@
+namespace AzureDevOpsCockpit;
+
+public sealed class App : Application
+{
+}

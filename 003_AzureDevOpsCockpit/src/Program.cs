@@ -1,0 +1,6 @@
+namespace AzureDevOpsCockpit;
+
+public static class Program
+{
+    public static void Main(string[] args) => throw new NotImplementedException();
+}

@@ -1,0 +1,6 @@
+namespace AzureDevOpsCockpit.UI.Controls;
+
+public sealed class StoryReviewView : UserControl
+{
+    public StoryReviewView(AppSession session) => throw new NotImplementedException();
+}
