@@ -1,5 +1,10 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using AzureDevOpsCockpit.Configuration;
+using AzureDevOpsCockpit.Platform;
+using AzureDevOpsCockpit.Storage;
+using AzureDevOpsCockpit.UI;
 using AzureDevOpsCockpit.UI.Theme;
 using Xunit;
 
@@ -8,10 +13,28 @@ namespace AzureDevOpsCockpit.Tests;
 public sealed class DesktopTests
 {
     [AvaloniaFact]
+    public void The_main_window_builds_its_five_tabs_for_a_session()
+    {
+        using var db = new AppDatabase();
+        var window = new MainWindow(new AppSession(AppConfig.Load(), db, new SignedIn()));
+
+        var tabs = window.GetLogicalDescendants().OfType<TabControl>().First();
+        Assert.Equal(5, tabs.Items.Count);
+    }
+
+    [AvaloniaFact]
     public void A_zoom_change_is_saved_to_the_config()
     {
         Zoom.In();
         try { Assert.Equal(Zoom.Level, AppConfig.Load().ZoomLevel); }
         finally { Zoom.Reset(); }
+    }
+
+    private sealed class SignedIn : IAzureDevOpsAuth
+    {
+        public bool IsConfigured => true;
+        public string? SignedInAccount => "alex.morgan@peltevex.example";
+        public Task<string?> GetAccessTokenAsync(bool interactive, CancellationToken ct = default) => Task.FromResult<string?>(SignedInAccount);
+        public Task SignOutAsync(CancellationToken ct = default) => Task.CompletedTask;
     }
 }
