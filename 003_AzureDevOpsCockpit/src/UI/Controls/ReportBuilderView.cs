@@ -51,10 +51,10 @@ public sealed class ReportBuilderView : UserControl
     {
         _grid.Columns.Add(new DataGridTextColumn { Header = "Member", Binding = new Binding("AssignedTo"), Width = new DataGridLength(150) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Id", Binding = new Binding("Id"), Width = new DataGridLength(70) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Type", Binding = new Binding("Type"), Width = new DataGridLength(90) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Type", Binding = new Binding("Type"), Width = new DataGridLength(100) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Title", Binding = new Binding("Title"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "State", Binding = new Binding("State"), Width = new DataGridLength(110) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Pts", Binding = new Binding("PointsDisplay"), Width = new DataGridLength(80) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Pts", Binding = new Binding("PointsDisplay"), Width = new DataGridLength(90) });
         _grid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Bucket",
@@ -208,8 +208,8 @@ public sealed class ReportBuilderView : UserControl
                 _rows.Add(row);
             }
             _filterSummary = _mode == ReportMode.Sprint
-                ? $"Project {project} · Team {team} · Sprint {label}"
-                : $"Project {project} · Team {team} · Quarter {label} ({string.Join(", ", sprints.Select(s => s.Name))})";
+                ? $"Project: {project} · Team: {team} · Sprint: {label}"
+                : $"Project: {project} · Team: {team} · Quarter: {label} ({string.Join(", ", sprints.Select(s => s.Name))})";
             UpdateSummary();
             _exportButton.IsEnabled = _rows.Count > 0;
             _status.Text = $"{items.Count} work item(s).";
@@ -231,14 +231,17 @@ public sealed class ReportBuilderView : UserControl
         if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage) return;
         try
         {
-            var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+            var result = await storage.SaveFilePickerWithResultAsync(new FilePickerSaveOptions
             {
                 Title = "Export report",
                 SuggestedFileName = string.IsNullOrWhiteSpace(_titleBox.Text) ? Feature : _titleBox.Text.Trim(),
-                DefaultExtension = ReportExporters.All[0].Extension,
                 FileTypeChoices = ReportExporters.All.Select(e => new FilePickerFileType(e.Description) { Patterns = new[] { "*." + e.Extension } }).ToList(),
             });
-            if (file?.TryGetLocalPath() is not { } path) return;
+            if (result.File?.TryGetLocalPath() is not { } path) return;
+            // Some pickers (the managed one on Linux) return the name as typed, without the chosen
+            // type's extension, which picks the exporter.
+            if (!Path.HasExtension(path) && result.SelectedFileType?.Patterns?.FirstOrDefault() is { } pattern)
+                path += pattern.TrimStart('*');
             ReportExporters.ForExtension(Path.GetExtension(path)).Export(BuildReport(), path);
             _status.Text = "Exported to " + path;
         }
