@@ -113,19 +113,14 @@ public sealed class AzureDevOpsClient
 
     public async Task<List<AdoWorkItem>> GetWorkItemsByIdsAsync(string orgUrl, IEnumerable<int> ids, bool includeDetailFields, CancellationToken ct = default)
     {
-        var wanted = ids.ToList();
-        var byId = new Dictionary<int, AdoWorkItem>();
-        foreach (var chunk in wanted.Chunk(BatchSize))
+        // Each batch comes back in the order its ids were given, so the query's ORDER BY survives.
+        var items = new List<AdoWorkItem>();
+        foreach (var chunk in ids.Chunk(BatchSize))
         {
             var json = await SendAsync(HttpMethod.Get, Url(orgUrl, $"_apis/wit/workitems?ids={string.Join(",", chunk)}&$expand=relations"), null, ct);
-            foreach (var w in Values(json))
-            {
-                var item = ParseWorkItem(w, includeDetailFields);
-                byId[item.Id] = item;
-            }
+            items.AddRange(Values(json).Select(w => ParseWorkItem(w, includeDetailFields)));
         }
-        // Kept in the order asked for (the query's ORDER BY), whatever order the batches come back in.
-        return wanted.Where(byId.ContainsKey).Select(i => byId[i]).ToList();
+        return items;
     }
 
     public async Task<List<AdoComment>> GetWorkItemCommentsAsync(string orgUrl, string project, int id, CancellationToken ct = default)
