@@ -59,14 +59,15 @@ public sealed class StoryReviewView : UserControl {
         public string Status => Draft.Status.ToString();
     }
 
-    private Window? Owner => this.VisualRoot as Window;
+    // The visual root is the top level's host, not the window, so the window is asked for directly.
+    private Window? Owner => TopLevel.GetTopLevel(this) as Window;
 
     private void Build() {
         _grid.Columns.Add(new DataGridTextColumn { Header = "Title", Binding = new Avalonia.Data.Binding("Title"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new Avalonia.Data.Binding("Feature"), Width = new DataGridLength(80) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Pts", Binding = new Avalonia.Data.Binding("Points"), Width = new DataGridLength(50) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Class", Binding = new Avalonia.Data.Binding("Classification"), Width = new DataGridLength(60) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Status", Binding = new Avalonia.Data.Binding("Status"), Width = new DataGridLength(100) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new Avalonia.Data.Binding("Feature"), Width = new DataGridLength(90) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Pts", Binding = new Avalonia.Data.Binding("Points"), Width = new DataGridLength(60) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Class", Binding = new Avalonia.Data.Binding("Classification"), Width = new DataGridLength(70) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Status", Binding = new Avalonia.Data.Binding("Status"), Width = new DataGridLength(130) });
         _grid.ItemsSource = _rows;
         Ui.Dyn(_grid, DataGrid.BackgroundProperty, "Github.Surface");
         _grid.SelectionChanged += (_, _) => OnSelectionChanged();
@@ -261,6 +262,8 @@ public sealed class StoryReviewView : UserControl {
     }
 
     private void Save(StoryDraft draft, string message) {
+        // Acting on a draft is looking at it, even one the agent revised while it stayed selected.
+        draft.Seen = true;
         _session.Db.UpsertDraft(draft);
         Refresh();
         _status.Text = message;
