@@ -44,7 +44,9 @@ public sealed class StoryReviewViewTests : IDisposable
 
     private DataGrid Grid => _view.GetLogicalDescendants().OfType<DataGrid>().Single();
     private IEnumerable<StoryReviewView.DraftRow> Rows => ((IEnumerable<object>)Grid.ItemsSource!).Cast<StoryReviewView.DraftRow>();
-    private Button Button(string text) => _view.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == text);
+    private static Button Find(Control root, string text) => root.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == text);
+    private static void Click(Control root, string text) => Find(root, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private void Click(string text) => Click(_view, text);
     private StoryDraftStatus StatusOf(StoryDraft d) => _db.GetDraft(d.Id)!.Status;
 
     private async Task Until(Func<bool> done)
@@ -60,8 +62,6 @@ public sealed class StoryReviewViewTests : IDisposable
         Grid.SelectedItem = Rows.Single(r => r.Draft.Id == d.Id);
     }
 
-    private void Click(string text) => Button(text).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-
     [AvaloniaFact]
     public async Task Approve_creates_the_child_story_in_Azure_DevOps_and_marks_the_draft_created()
     {
@@ -73,7 +73,7 @@ public sealed class StoryReviewViewTests : IDisposable
         var id = _db.GetDraft(draft.Id)!.CreatedWorkItemId!.Value;
         var story = (await _session.Client.GetWorkItemAsync(_ado.OrgUrl, id, includeRelevantComments: false))!;
         Assert.Equal(("User Story", "Vessel map legend", 1, 5.0, "FE; back-end"), (story.Type, story.Title, story.ParentId, story.StoryPoints, story.Tags));
-        Assert.False(Button("Approve").IsEnabled);
+        Assert.False(Find(_view, "Approve").IsEnabled);
     }
 
     [AvaloniaFact]
@@ -95,13 +95,13 @@ public sealed class StoryReviewViewTests : IDisposable
         await Select(rejected);
         Click("Reject");
         Assert.Equal(StoryDraftStatus.Rejected, StatusOf(rejected));
-        Assert.False(Button("Edit…").IsEnabled);
+        Assert.False(Find(_view, "Edit…").IsEnabled);
 
         await Select(rework);
         Click("Request rework…");
         var dialog = _window.OwnedWindows.OfType<StoryEditDialog>().Single();
         dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "Split the group sync out.";
-        dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Save").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        Click(dialog, "Save");
         await Until(() => StatusOf(rework) == StoryDraftStatus.NeedsRework);
         Assert.Equal("Split the group sync out.", _db.GetDraft(rework.Id)!.ReworkFeedback);
     }
@@ -133,7 +133,7 @@ public sealed class StoryReviewViewTests : IDisposable
         var dialog = _window.OwnedWindows.OfType<CommentsDialog>().Single();
         var authors = dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t is "Priya Raman" or "Alex Morgan");
         Assert.Equal(["Priya Raman", "Alex Morgan", "Priya Raman"], authors);
-        dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Close").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        Click(dialog, "Close");
         await shown;
     }
 }
