@@ -64,10 +64,10 @@ public sealed class StoryReviewView : UserControl {
 
     private void Build() {
         _grid.Columns.Add(new DataGridTextColumn { Header = "Title", Binding = new Avalonia.Data.Binding("Title"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new Avalonia.Data.Binding("Feature"), Width = new DataGridLength(90) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Pts", Binding = new Avalonia.Data.Binding("Points"), Width = new DataGridLength(60) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Class", Binding = new Avalonia.Data.Binding("Classification"), Width = new DataGridLength(70) });
-        _grid.Columns.Add(new DataGridTextColumn { Header = "Status", Binding = new Avalonia.Data.Binding("Status"), Width = new DataGridLength(130) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new Avalonia.Data.Binding("Feature"), Width = new DataGridLength(92) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Pts", Binding = new Avalonia.Data.Binding("Points"), Width = new DataGridLength(64) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Class", Binding = new Avalonia.Data.Binding("Classification"), Width = new DataGridLength(80) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = "Status", Binding = new Avalonia.Data.Binding("Status"), Width = new DataGridLength(125) });
         _grid.ItemsSource = _rows;
         Ui.Dyn(_grid, DataGrid.BackgroundProperty, "Github.Surface");
         _grid.SelectionChanged += (_, _) => OnSelectionChanged();
@@ -91,7 +91,7 @@ public sealed class StoryReviewView : UserControl {
         hint.VerticalAlignment = VerticalAlignment.Center;
         actions.Children.Add(hint);
 
-        var body = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*") };
+        var body = new Grid { ColumnDefinitions = new ColumnDefinitions("3*,8,2*") };
         var listCard = Ui.Card(_grid);
         var detailCard = Ui.Card(_detail);
         Grid.SetColumn(detailCard, 2);
