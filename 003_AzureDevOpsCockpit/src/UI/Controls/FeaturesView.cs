@@ -54,7 +54,7 @@ public sealed class FeaturesView : UserControl
     /// <summary>
     /// Null until the view is attached to a window; dialogs then get no owner.
     /// </summary>
-    private Window? Owner => VisualRoot as Window;
+    private Window? Owner => TopLevel.GetTopLevel(this) as Window;
 
     private void Build()
     {

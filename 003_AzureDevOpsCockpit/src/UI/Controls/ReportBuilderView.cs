@@ -45,7 +45,7 @@ public sealed class ReportBuilderView : UserControl
 
     private string Feature => _mode == ReportMode.Sprint ? "Sprint KPIs" : "Quarter KPIs";
 
-    private Window? Owner => VisualRoot as Window;
+    private Window? Owner => TopLevel.GetTopLevel(this) as Window;
 
     private void Build()
     {

@@ -65,7 +65,7 @@ public sealed class UserStoriesView : UserControl {
     /// Null while the control is not attached to a window; the dialogs and the message box receive
     /// it as their owner.
     /// </summary>
-    private Window? Owner => this.VisualRoot as Window;
+    private Window? Owner => TopLevel.GetTopLevel(this) as Window;
 
     private void Build() {
         _grid.Columns.Add(new DataGridTextColumn { Header = "Id", Binding = new Avalonia.Data.Binding("Id"), Width = new DataGridLength(70) });
