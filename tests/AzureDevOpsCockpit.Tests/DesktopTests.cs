@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using AzureDevOpsCockpit.Configuration;
-using AzureDevOpsCockpit.Platform;
 using AzureDevOpsCockpit.Storage;
 using AzureDevOpsCockpit.UI;
 using AzureDevOpsCockpit.UI.Theme;
@@ -16,7 +15,7 @@ public sealed class DesktopTests
     public void The_main_window_builds_its_five_tabs_for_a_session()
     {
         using var db = new AppDatabase();
-        var window = new MainWindow(new AppSession(AppConfig.Load(), db, new SignedIn()));
+        var window = new MainWindow(new AppSession(AppConfig.Load(), db, new TestAuth()));
 
         var tabs = window.GetLogicalDescendants().OfType<TabControl>().First();
         Assert.Equal(5, tabs.Items.Count);
@@ -28,13 +27,5 @@ public sealed class DesktopTests
         Zoom.In();
         try { Assert.Equal(Zoom.Level, AppConfig.Load().ZoomLevel); }
         finally { Zoom.Reset(); }
-    }
-
-    private sealed class SignedIn : IAzureDevOpsAuth
-    {
-        public bool IsConfigured => true;
-        public string? SignedInAccount => "alex.morgan@peltevex.example";
-        public Task<string?> GetAccessTokenAsync(bool interactive, CancellationToken ct = default) => Task.FromResult<string?>(SignedInAccount);
-        public Task SignOutAsync(CancellationToken ct = default) => Task.CompletedTask;
     }
 }
