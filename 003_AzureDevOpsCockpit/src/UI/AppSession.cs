@@ -13,10 +13,6 @@ namespace AzureDevOpsCockpit.UI;
 /// </summary>
 public sealed class AppSession
 {
-    public AppSession() : this(AppConfig.Load(), new AppDatabase())
-    {
-    }
-
     /// <param name="auth">Null takes the platform's sign-in over the secret vault in <paramref name="db"/>.</param>
     public AppSession(AppConfig config, AppDatabase db, IAzureDevOpsAuth? auth = null)
     {
