@@ -1,3 +1,4 @@
+// Stand-in for Entra ID sign-in (built with -p:SignInStandIn=true in place of Platform/EntraAzureDevOpsAuth.cs).
 using AzureDevOpsCockpit.Configuration;
 
 namespace AzureDevOpsCockpit.Platform;
