@@ -107,6 +107,24 @@ public sealed class StoryReviewViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Edit_takes_points_with_a_decimal_point_and_keeps_a_comma_open()
+    {
+        var draft = Save("Port call import");
+        await Select(draft);
+        Click("Edit…");
+        var dialog = _window.OwnedWindows.OfType<StoryEditDialog>().Single();
+        var points = dialog.GetLogicalDescendants().OfType<TextBox>().ElementAt(3);
+        points.Text = "1,3";
+        Click(dialog, "Save");
+        Assert.True(dialog.IsVisible);
+        Assert.Equal(5, _db.GetDraft(draft.Id)!.StoryPoints);
+
+        points.Text = "1.5";
+        Click(dialog, "Save");
+        await Until(() => _db.GetDraft(draft.Id)!.StoryPoints == 1.5);
+    }
+
+    [AvaloniaFact]
     public async Task A_draft_saved_later_appears_unseen_and_selecting_it_marks_it_seen()
     {
         Assert.Empty(Rows);

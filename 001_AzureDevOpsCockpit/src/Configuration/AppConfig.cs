@@ -1,5 +1,6 @@
 using System.IO;
 using AzureDevOpsCockpit.Api.Models;
+using AzureDevOpsCockpit.Diagnostics;
 using AzureDevOpsCockpit.Storage;
 using Newtonsoft.Json;
 
@@ -127,9 +128,15 @@ public sealed class AppConfig
             cfg = File.Exists(AppPaths.ConfigFile)
                 ? JsonConvert.DeserializeObject<AppConfig>(File.ReadAllText(AppPaths.ConfigFile)) ?? new AppConfig()
                 : new AppConfig();
+            // Json.NET builds a replaced dictionary with the default, case-sensitive comparer.
+            cfg.PointsFieldByType = new(cfg.PointsFieldByType, StringComparer.OrdinalIgnoreCase);
+            cfg.StateBucketMap = new(cfg.StateBucketMap, StringComparer.OrdinalIgnoreCase);
         }
-        catch
+        catch (Exception ex)
         {
+            // The unreadable file is kept aside, since the next Save writes these defaults over it.
+            AppLog.Error($"{AppPaths.ConfigFile} could not be read; using defaults", ex);
+            try { File.Copy(AppPaths.ConfigFile, AppPaths.ConfigFile + ".bad", overwrite: true); } catch (Exception copy) when (copy is IOException or UnauthorizedAccessException) { }
             cfg = new AppConfig();
         }
 

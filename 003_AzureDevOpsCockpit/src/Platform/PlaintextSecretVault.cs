@@ -1,14 +1,14 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using AzureDevOpsCockpit.Storage;
 
 namespace AzureDevOpsCockpit.Platform;
 
 /// <summary>
-/// macOS/Linux <see cref="ISecretVault"/>: AES-256-GCM with a key derived from
-/// stable OS-account identity (machine name + user name + an app salt), so secrets are
-/// encrypted at rest even without a native keychain API. Only the *protection*
-/// mechanism differs from Windows' DPAPI.
+/// macOS/Linux <see cref="ISecretVault"/>: AES-256-GCM with a random key kept in a file
+/// that only this OS account can read, so secrets are encrypted at rest even without a
+/// native keychain API. Only the *protection* mechanism differs from Windows' DPAPI.
 /// </summary>
 internal sealed class PlaintextSecretVault : ISecretVault
 {
@@ -17,14 +17,30 @@ internal sealed class PlaintextSecretVault : ISecretVault
 
     private readonly ISecretStore _store;
     private readonly byte[] _key;
+    private readonly byte[] _accountKey;
 
     public PlaintextSecretVault(ISecretStore store)
     {
         _store = store;
-        // 256-bit key from a stable per-machine + per-user string. SHA-256 stretches the
-        // OS-account identity (machine name + user name + an app salt) into a key.
+        // 256-bit random key, made once beside the database but outside it, so a copy of the
+        // database alone opens nothing; both programs read the same file.
+        var keyFile = Path.Combine(AppPaths.DefaultDirectory, "vault.key");
+        if (!File.Exists(keyFile))
+        {
+            Directory.CreateDirectory(AppPaths.DefaultDirectory);
+            try
+            {
+                using var file = new FileStream(keyFile, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+                file.Write(RandomNumberGenerator.GetBytes(32));
+            }
+            catch (IOException) when (File.Exists(keyFile)) { /* the other program made it first */ }
+        }
+        _key = File.ReadAllBytes(keyFile);
+        // Secrets saved before the key file existed were sealed with a key anyone can recompute
+        // from the OS-account identity (machine name + user name + an app salt); they are still
+        // read, and the next Save seals them with the random key.
         var anchor = $"{Environment.MachineName}|{Environment.UserName}|AzureDevOpsCockpit.v1";
-        _key = SHA256.HashData(Encoding.UTF8.GetBytes(anchor));
+        _accountKey = SHA256.HashData(Encoding.UTF8.GetBytes(anchor));
     }
 
     public void Save(string name, string secret)
@@ -55,8 +71,16 @@ internal sealed class PlaintextSecretVault : ISecretVault
             var tag = blob[NonceSize..(NonceSize + TagSize)];
             var cipher = blob[(NonceSize + TagSize)..];
             var plaintext = new byte[cipher.Length];
-            using var gcm = new AesGcm(_key, TagSize);
-            gcm.Decrypt(nonce, cipher, tag, plaintext);
+            try
+            {
+                using var gcm = new AesGcm(_key, TagSize);
+                gcm.Decrypt(nonce, cipher, tag, plaintext);
+            }
+            catch (CryptographicException)
+            {
+                using var gcm = new AesGcm(_accountKey, TagSize);
+                gcm.Decrypt(nonce, cipher, tag, plaintext);
+            }
             return Encoding.UTF8.GetString(plaintext);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException)

@@ -22,6 +22,8 @@ public sealed class MainWindow : Window
     private readonly AppSession _session;
     private readonly Button _themeToggle = new() { Padding = new Thickness(10, 6) };
     private readonly NotificationCenter _notifications;
+    // Set by the first sign-out so a second click while it awaits opens no second login window.
+    private bool _signingOut;
 
     public MainWindow(AppSession session)
     {
@@ -147,6 +149,8 @@ public sealed class MainWindow : Window
     /// <summary>Signs out (clears the cached token) and swaps to the login window in the same process.</summary>
     private async Task SignOutAsync()
     {
+        if (_signingOut) return;
+        _signingOut = true;
         // A sign-out failure does not stop the switch back to the login window.
         try { await _session.Auth.SignOutAsync(); } catch { /* best effort */ }
 

@@ -21,9 +21,9 @@ public sealed class QuickEditDialog : Window
             var text = (box.Text ?? "").Trim();
             // Blank or whitespace-only text applies a null value, meaning "clear story points".
             if (text.Length == 0) { tcs.TrySetResult((true, null)); return true; }
-            // Parsing uses the invariant culture, so "2.5" is accepted and "2,5" is not read as
-            // two and a half; negatives keep the dialog open.
-            if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var n) && n >= 0)
+            // Parsing uses the invariant culture without thousands separators, so "2.5" is accepted
+            // and "2,5" keeps the dialog open rather than saving 25; negatives keep it open too.
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) && n >= 0)
             { tcs.TrySetResult((true, n)); return true; }
             // Returning false leaves the dialog open and the task unresolved so the user can
             // correct the input.

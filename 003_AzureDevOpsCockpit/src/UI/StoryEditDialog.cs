@@ -44,9 +44,9 @@ public sealed class StoryEditDialog : Window
             // A blank or whitespace-only title keeps the dialog open and leaves the draft
             // untouched.
             if (t.Length == 0) return false;
-            // Points must parse with invariant culture and fall in (0, 13]; "2.5" passes, "0",
-            // "14" or "abc" keep the dialog open with nothing written.
-            if (!double.TryParse((points.Text ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var pts) || pts <= 0 || pts > 13) return false;
+            // Points must parse with invariant culture, without thousands separators, and fall in
+            // (0, 13]; "2.5" passes, "1,3", "0", "14" or "abc" keep the dialog open with nothing written.
+            if (!double.TryParse((points.Text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var pts) || pts <= 0 || pts > 13) return false;
             // The draft is mutated only after every check passes, so a rejected Save never leaves
             // it half-edited.
             draft.Title = t;
