@@ -18,7 +18,7 @@ public static class PlatformServices
     public static ISecretVault CreateSecretVault(ISecretStore store) =>
         OperatingSystem.IsWindows()
             ? new Windows.DpapiSecretVault(store)
-            : new PlaintextSecretVault(store);
+            : new AesGcmSecretVault(store);
 
     /// <summary>
     /// The single, Entra ID + MSAL-based sign-in for every OS. No PAT path remains.

@@ -10,7 +10,7 @@ namespace AzureDevOpsCockpit.Platform;
 /// that only this OS account can read, so secrets are encrypted at rest even without a
 /// native keychain API. Only the *protection* mechanism differs from Windows' DPAPI.
 /// </summary>
-internal sealed class PlaintextSecretVault : ISecretVault
+internal sealed class AesGcmSecretVault : ISecretVault
 {
     private const int NonceSize = 12;
     private const int TagSize = 16;
@@ -19,7 +19,7 @@ internal sealed class PlaintextSecretVault : ISecretVault
     private readonly byte[] _key;
     private readonly byte[] _accountKey;
 
-    public PlaintextSecretVault(ISecretStore store)
+    public AesGcmSecretVault(ISecretStore store)
     {
         _store = store;
         // 256-bit random key, made once beside the database but outside it, so a copy of the
