@@ -28,7 +28,7 @@ public sealed class CommentsDialog : Window
             Width = 680, Height = 480, MinWidth = 480, MinHeight = 280,
             WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner
         };
-        Ui.Dyn(dlg, Window.BackgroundProperty, "Github.Canvas");
+        Ui.Dyn(dlg, Window.BackgroundProperty, GithubTheme.Canvas);
 
         var list = new StackPanel { Spacing = 10 };
         if (comments.Count == 0)

@@ -44,11 +44,11 @@ public sealed class LoginWindow : Window
         _actions = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center };
         _status = Ui.Muted("", 12);
 
-        Ui.Dyn(this, BackgroundProperty, "Github.Canvas");
-        Ui.Dyn(_accountText, TextBlock.ForegroundProperty, "Github.Fg");
+        Ui.Dyn(this, BackgroundProperty, GithubTheme.Canvas);
+        Ui.Dyn(_accountText, TextBlock.ForegroundProperty, GithubTheme.Fg);
 
         var panel = new StackPanel { Spacing = 16, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(32) };
-        panel.Children.Add(Ui.Dyn(new TextBlock { Text = "Azure DevOps Cockpit", FontSize = 22, FontWeight = FontWeight.SemiBold, HorizontalAlignment = HorizontalAlignment.Center }, TextBlock.ForegroundProperty, "Github.Fg"));
+        panel.Children.Add(Ui.Dyn(new TextBlock { Text = "Azure DevOps Cockpit", FontSize = 22, FontWeight = FontWeight.SemiBold, HorizontalAlignment = HorizontalAlignment.Center }, TextBlock.ForegroundProperty, GithubTheme.Fg));
         panel.Children.Add(Ui.Muted($"Organization: {_session.Config.OrgUrl}", 12).Center());
         panel.Children.Add(_accountText);
         panel.Children.Add(_actions);

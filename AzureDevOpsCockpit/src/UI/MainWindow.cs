@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using AzureDevOpsCockpit.Configuration;
 using AzureDevOpsCockpit.Platform;
 using AzureDevOpsCockpit.UI.Features;
 using AzureDevOpsCockpit.UI.Theme;
@@ -39,7 +40,7 @@ public sealed class MainWindow : Window
         MinHeight = 540;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-        Ui.Dyn(this, BackgroundProperty, "Github.Canvas");
+        Ui.Dyn(this, BackgroundProperty, GithubTheme.Canvas);
 
         var tabs = new TabControl { Margin = new Thickness(8, 0, 8, 8) };
         foreach (var feature in FeatureRegistry.Create(session))
@@ -91,7 +92,7 @@ public sealed class MainWindow : Window
         {
             // Any theme not reported as dark switches to github-dark; dark switches to
             // github-light.
-            var next = GithubTheme.IsDark(_session.Config.ThemeName) ? "github-light" : "github-dark";
+            var next = GithubTheme.IsDark(_session.Config.ThemeName) ? AppConfig.ThemeLight : AppConfig.ThemeDark;
             _session.SetTheme(next);
             UpdateThemeToggleLabel();
         };
@@ -111,12 +112,12 @@ public sealed class MainWindow : Window
 
         // Brand block (title) docked to the left edge.
         var brand = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
-        brand.Children.Add(Ui.Dyn(new TextBlock { Text = "Azure DevOps Cockpit", FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "Github.Fg"));
+        brand.Children.Add(Ui.Dyn(new TextBlock { Text = "Azure DevOps Cockpit", FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, GithubTheme.Fg));
 
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         right.Children.Add(identity);
         right.Children.Add(_notifications.Control);
-        right.Children.Add(Ui.Dyn(new Border { Width = 1, Margin = new Thickness(6, 4) }, Border.BackgroundProperty, "Github.Border"));
+        right.Children.Add(Ui.Dyn(new Border { Width = 1, Margin = new Thickness(6, 4) }, Border.BackgroundProperty, GithubTheme.Border));
         right.Children.Add(zoomOut);
         right.Children.Add(zoomReset);
         right.Children.Add(zoomIn);
@@ -136,7 +137,7 @@ public sealed class MainWindow : Window
         grid.Children.Add(right);
 
         var bar = new Border { Child = grid, BorderThickness = new Thickness(0, 0, 0, 1) };
-        return Ui.Dyn(Ui.Dyn(bar, Border.BackgroundProperty, "Github.SurfaceAlt"), Border.BorderBrushProperty, "Github.Border");
+        return Ui.Dyn(Ui.Dyn(bar, Border.BackgroundProperty, GithubTheme.SurfaceAlt), Border.BorderBrushProperty, GithubTheme.Border);
     }
 
     private static Button ToolButton(string text, Action onClick)

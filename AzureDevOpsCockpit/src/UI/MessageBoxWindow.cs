@@ -30,7 +30,7 @@ public sealed class MessageBoxWindow : Window
         // whichever button set _result last.
         Closed += (_, _) => _tcs.TrySetResult(_result);
 
-        Ui.Dyn(this, BackgroundProperty, "Github.Canvas");
+        Ui.Dyn(this, BackgroundProperty, GithubTheme.Canvas);
 
         // Footer buttons — rendered right-aligned so “OK” sits at the bottom
         // right, matching Windows convention.
@@ -44,7 +44,7 @@ public sealed class MessageBoxWindow : Window
         }
 
         var body = new StackPanel { Margin = new Thickness(20), Spacing = 6 };
-        body.Children.Add(Ui.Dyn(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 520 }, TextBlock.ForegroundProperty, "Github.Fg"));
+        body.Children.Add(Ui.Dyn(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 520 }, TextBlock.ForegroundProperty, GithubTheme.Fg));
         body.Children.Add(buttonRow);
 
         Content = Zoom.Wrap(body);

@@ -59,7 +59,7 @@ public sealed class QuickEditDialog : Window
             Title = title, Icon = Icons.App, CanResize = false, SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner
         };
-        Ui.Dyn(dlg, Window.BackgroundProperty, "Github.Canvas");
+        Ui.Dyn(dlg, Window.BackgroundProperty, GithubTheme.Canvas);
 
         var save = Ui.Primary("Save");
         var cancel = new Button { Content = "Cancel", Padding = new Thickness(14, 6), IsCancel = true };

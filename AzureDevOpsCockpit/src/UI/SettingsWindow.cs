@@ -4,6 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using AzureDevOpsCockpit.Api.Models;
+using AzureDevOpsCockpit.Configuration;
 using AzureDevOpsCockpit.Diagnostics;
 using AzureDevOpsCockpit.Platform;
 using AzureDevOpsCockpit.UI.Theme;
@@ -14,7 +15,7 @@ namespace AzureDevOpsCockpit.UI;
 public sealed class SettingsWindow : Window
 {
     private readonly AppSession _session;
-    private readonly Configuration.AppConfig _cfg;
+    private readonly AppConfig _cfg;
 
     private readonly TextBox _clientId, _tenantId, _orgUrl, _project, _types, _pointsField;
     private readonly ComboBox _theme;
@@ -37,7 +38,7 @@ public sealed class SettingsWindow : Window
         Icon = Icons.App;
         Width = 620; Height = 720;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        this.Dyn(BackgroundProperty, "Github.Canvas");
+        this.Dyn(BackgroundProperty, GithubTheme.Canvas);
 
         _clientId = new TextBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         _tenantId = new TextBox { HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -89,7 +90,7 @@ public sealed class SettingsWindow : Window
         {
             _clientId.Text = "00000000-0000-0000-0000-000000000000";
             _tenantId.Text = "00000000-0000-0000-0000-000000000000";
-            _orgUrl.Text = "https://dev.azure.com/Peltevex";
+            _orgUrl.Text = AppConfig.DefaultOrgUrl;
         };
 
         var addBtn = new Button { Content = "Add state", Padding = new Thickness(10, 4) };
@@ -233,7 +234,7 @@ public sealed class SettingsWindow : Window
         _stateRows.Add((state, combo));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        var lbl = new TextBlock { Text = state, VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "Github.Fg");
+        var lbl = new TextBlock { Text = state, VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, GithubTheme.Fg);
         Grid.SetColumn(lbl, 0);
         Grid.SetColumn(combo, 1);
         grid.Children.Add(lbl);
@@ -255,7 +256,7 @@ public sealed class SettingsWindow : Window
         var points = (_pointsField.Text ?? "").Trim();
         // An empty points box falls back to the standard story-points reference name rather than
         // storing an empty field.
-        if (points.Length == 0) points = "Microsoft.VSTS.Scheduling.StoryPoints";
+        if (points.Length == 0) points = AppConfig.DefaultPointsField;
         // Rebuilt from scratch each save: every listed type gets the same points field, so any
         // per-type field that differed before is replaced.
         _cfg.PointsFieldByType = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -278,7 +279,7 @@ public sealed class SettingsWindow : Window
 
         // Index 0 is the first entry of the theme list, "GitHub Dark"; the two arrays must stay in
         // the same order.
-        var theme = _theme.SelectedIndex == 0 ? "github-dark" : "github-light";
+        var theme = _theme.SelectedIndex == 0 ? AppConfig.ThemeDark : AppConfig.ThemeLight;
         _session.SetTheme(theme);
 
         // A failed save is shown without awaiting, and the window still closes because Save's

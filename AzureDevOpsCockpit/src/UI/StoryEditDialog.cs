@@ -100,7 +100,7 @@ public sealed class StoryEditDialog : Window
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
         };
-        Ui.Dyn(dlg, TemplatedControl.BackgroundProperty, "Github.Canvas");
+        Ui.Dyn(dlg, TemplatedControl.BackgroundProperty, GithubTheme.Canvas);
 
         var ok = Primary("Save");
         var cancel = new Button { Content = "Cancel", Padding = new Avalonia.Thickness(14, 6), IsCancel = true };

@@ -48,7 +48,7 @@ public sealed class WorkItemDetailsDialog : Window
             Width = 760, Height = 640, MinWidth = 520, MinHeight = 400,
             WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
         };
-        Ui.Dyn(dlg, BackgroundProperty, "Github.Canvas");
+        Ui.Dyn(dlg, BackgroundProperty, GithubTheme.Canvas);
 
         var meta = new List<string> { item.Type + " · " + item.State, "Project: " + item.Project };
         if (!string.IsNullOrWhiteSpace(item.AssignedTo)) meta.Add("Assigned: " + item.AssignedTo);

@@ -66,7 +66,7 @@ public sealed class FeaturesView : UserControl
         _grid.Columns.Add(new DataGridTextColumn { Header = "Tags", Binding = new Avalonia.Data.Binding("Tags"), Width = new DataGridLength(160) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Changed", Binding = new Avalonia.Data.Binding("Changed"), Width = new DataGridLength(120) });
         _grid.ItemsSource = _rows;
-        Ui.Dyn(_grid, BackgroundProperty, "Github.Surface");
+        Ui.Dyn(_grid, BackgroundProperty, GithubTheme.Surface);
 
         _grid.DoubleTapped += async (_, _) => await ShowDetailsAsync();
         _pullButton.Click += async (_, _) => await PullAsync();

@@ -28,7 +28,7 @@ public static class HtmlView
         {
             var tb = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = baseSize * b.Scale,
                 Margin = new Thickness(b.Indent * 16, b.Scale > 1 ? 6 : 0, 0, 0) };
-            Ui.Dyn(tb, TextBlock.ForegroundProperty, "Github.Fg");
+            Ui.Dyn(tb, TextBlock.ForegroundProperty, GithubTheme.Fg);
             if (b.Kind == HtmlBlockKind.Bullet) tb.Inlines!.Add(new Run("•  "));
             else if (b.Kind == HtmlBlockKind.Ordered) tb.Inlines!.Add(new Run($"{b.Number}.  "));
             foreach (var i in b.Inlines)
@@ -42,11 +42,11 @@ public static class HtmlView
                     // Code runs sit half a point below the block size, e.g. 12.5 at the default
                     // 13.
                     r.FontSize = baseSize * b.Scale - 0.5;
-                    Ui.Dyn(r, TextElement.BackgroundProperty, "Github.SurfaceAlt");
+                    Ui.Dyn(r, TextElement.BackgroundProperty, GithubTheme.SurfaceAlt);
                 }
                 // Links have no click handler here; only the accent colour and underline mark
                 // them.
-                if (i.Href != null) Ui.Dyn(r, TextElement.ForegroundProperty, "Github.Accent");
+                if (i.Href != null) Ui.Dyn(r, TextElement.ForegroundProperty, GithubTheme.Accent);
                 tb.Inlines!.Add(r);
             }
             stack.Children.Add(tb);

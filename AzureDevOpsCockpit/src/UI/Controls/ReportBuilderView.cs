@@ -72,7 +72,7 @@ public sealed class ReportBuilderView : UserControl
             }, supportsRecycling: false),
         });
         _grid.ItemsSource = _rows;
-        Ui.Dyn(_grid, BackgroundProperty, "Github.Surface");
+        Ui.Dyn(_grid, BackgroundProperty, GithubTheme.Surface);
 
         _projectCombo.SelectionChanged += async (_, _) => await LoadTeamsAsync();
         _teamCombo.SelectionChanged += async (_, _) => await LoadPeriodsAsync();

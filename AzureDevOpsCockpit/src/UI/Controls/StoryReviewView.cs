@@ -69,7 +69,7 @@ public sealed class StoryReviewView : UserControl {
         _grid.Columns.Add(new DataGridTextColumn { Header = "Class", Binding = new Avalonia.Data.Binding("Classification"), Width = new DataGridLength(80) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Status", Binding = new Avalonia.Data.Binding("Status"), Width = new DataGridLength(125) });
         _grid.ItemsSource = _rows;
-        Ui.Dyn(_grid, DataGrid.BackgroundProperty, "Github.Surface");
+        Ui.Dyn(_grid, DataGrid.BackgroundProperty, GithubTheme.Surface);
         _grid.SelectionChanged += (_, _) => OnSelectionChanged();
         _statusCombo.SelectionChanged += (_, _) => Refresh();
 

@@ -79,7 +79,7 @@ public sealed class UserStoriesView : UserControl {
         _grid.Columns.Add(new DataGridTextColumn { Header = "Iteration", Binding = new Avalonia.Data.Binding("Iteration"), Width = new DataGridLength(150) });
         _grid.ItemsSource = _rows;
 
-        Ui.Dyn(_grid, DataGrid.BackgroundProperty, "Github.Surface");
+        Ui.Dyn(_grid, DataGrid.BackgroundProperty, GithubTheme.Surface);
         _grid.DoubleTapped += async (_, _) => await DetailsAsync();
 
         // Right-click on a row selects it (so the context menu applies to that row) and shows

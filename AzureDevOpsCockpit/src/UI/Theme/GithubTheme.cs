@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Styling;
+using AzureDevOpsCockpit.Configuration;
 
 namespace AzureDevOpsCockpit.UI.Theme;
 
@@ -123,7 +124,7 @@ public static class GithubTheme
     }
 
     public static bool IsDark(string themeName)
-        => string.Equals(themeName, "github-dark", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(themeName, AppConfig.ThemeDark, StringComparison.OrdinalIgnoreCase);
 
     private static ResourceDictionary BuildVariant(Palette p)
     {
