@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using AzureDevOpsCockpit.UI.Theme;
 using Avalonia;
 using Avalonia.Controls;

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using AzureDevOpsCockpit.Configuration;
 using AzureDevOpsCockpit.Platform;

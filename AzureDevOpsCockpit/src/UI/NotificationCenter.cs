@@ -172,21 +172,18 @@ public sealed class NotificationCenter : System.IDisposable
                 Padding = new Thickness(8, 6),
                 Content = new StackPanel { Spacing = 2, Children = { title, message, when } }
             };
-            // A separate local is captured for the click handler, so each row keeps its own
-            // notification.
-            var captured = n;
             row.Click += async (_, _) =>
             {
                 // The row is marked seen and the feed rebuilt before the link opens, so the unread
                 // dot and badge clear even if no link is launched.
-                _session.Db.MarkNotificationSeen(captured.Id);
+                _session.Db.MarkNotificationSeen(n.Id);
                 UpdateBadge();
                 RebuildFeed();
                 // A blank Url only marks the item read; nothing is launched.
-                if (!string.IsNullOrWhiteSpace(captured.Url))
+                if (!string.IsNullOrWhiteSpace(n.Url))
                 {
                     var launcher = TopLevel.GetTopLevel(_bell)?.Launcher;
-                    if (launcher is not null) await launcher.LaunchUriAsync(new System.Uri(captured.Url));
+                    if (launcher is not null) await launcher.LaunchUriAsync(new System.Uri(n.Url));
                 }
             };
             _feed.Children.Add(row);

@@ -95,7 +95,7 @@ public sealed class StoryEditDialog : Window
         var dlg = new StoryEditDialog
         {
             Title = title,
-            Icon = AzureDevOpsCockpit.UI.Theme.Icons.App,
+            Icon = Icons.App,
             CanResize = true,
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,

@@ -44,7 +44,7 @@ public sealed class WorkItemDetailsDialog : Window
         var dlg = new WorkItemDetailsDialog
         {
             Title = $"#{item.Id}  {item.Title}",
-            Icon = AzureDevOpsCockpit.UI.Theme.Icons.App,
+            Icon = Icons.App,
             Width = 760, Height = 640, MinWidth = 520, MinHeight = 400,
             WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
         };

@@ -56,10 +56,7 @@ public sealed class CheckDropDown<T> : Button
         {
             var selectAll = Link("Select all", () => SetAll(true));
             var clear = Link("Clear", () => SetAll(false));
-            // The row is appended first, then fetched back through [^1] to add the two links.
-            flyout.Children.Add(new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12 });
-            ((StackPanel)flyout.Children[^1]).Children.Add(selectAll);
-            ((StackPanel)flyout.Children[^1]).Children.Add(clear);
+            flyout.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { selectAll, clear } });
         }
 
         // Height is capped at 320 so long item lists scroll instead of growing the flyout.

@@ -123,8 +123,7 @@ public sealed class FeaturesView : UserControl
     {
         try
         {
-            var client = _session.Client;
-            var projects = await client.GetProjectsAsync(_session.Config.OrgUrl);
+            var projects = await _session.Client.GetProjectsAsync(_session.Config.OrgUrl);
             // Clear first so a repeated load does not append duplicate entries.
             _projectCombo.Items.Clear();
             _projectCombo.Items.Add("All projects");
