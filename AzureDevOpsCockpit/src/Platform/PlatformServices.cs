@@ -5,7 +5,7 @@ namespace AzureDevOpsCockpit.Platform;
 
 /// <summary>
 /// Picks the right OS-specific secret storage — and sign-in — at runtime. Windows gets
-/// DPAPI-backed protection; every other OS an AES-256-GCM vault keyed to the OS account.
+/// DPAPI-backed protection; every other OS an AES-256-GCM vault whose key file only this OS account can read.
 /// Everything downstream of an <see cref="ISecretVault"/> / <see cref="IAzureDevOpsAuth"/>
 /// is identical on all platforms.
 /// </summary>
@@ -13,7 +13,7 @@ public static class PlatformServices
 {
     /// <summary>
     /// OS-native protection for stored secrets: Windows → DPAPI; anything else (macOS,
-    /// Linux) → AES-256-GCM, encrypted with a key bound to this OS account.
+    /// Linux) → AES-256-GCM, encrypted with a random key in a file only this OS account can read.
     /// </summary>
     public static ISecretVault CreateSecretVault(ISecretStore store) =>
         OperatingSystem.IsWindows()
